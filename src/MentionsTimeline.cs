@@ -7,7 +7,7 @@ namespace Twixplorer {
         public MentionsTimeline(Account account)
             : base(account) {
             // 50件取れる
-            this.cj = Timeline.GetTimelineOptions<TimelineOptions>(50);
+            this.timelineOptions = Timeline.GetTimelineOptions<TimelineOptions>(50);
             this.propertyScreenName = account.ScreenName;
         }
 
@@ -16,7 +16,7 @@ namespace Twixplorer {
 
         protected override IEnumerable<TweetWrapper> GetNewestTweets() {
             // Mentions取得の経験上Skipの必要はないと思われる
-            return this.GetTwitterStatusTimeline<TwitterStatusCollection>(TwitterTimeline.Mentions(account.OAuthTokens, this.cj));
+            return this.GetTwitterStatusTimeline<TwitterStatusCollection>(TwitterTimeline.Mentions(account.OAuthTokens, this.timelineOptions));
         }
     }
 }

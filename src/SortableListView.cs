@@ -399,7 +399,7 @@ namespace Twixplorer
             internal int cbSize;
             internal int iItem;
             internal int cColumns;
-            internal int puColumns;
+            internal IntPtr puColumns;
         }
 
         private void SetTileViewColumns(ListViewItem item)
@@ -414,7 +414,7 @@ namespace Twixplorer
                 LVTILEINFO info = new LVTILEINFO();
                 info.cbSize = Marshal.SizeOf(typeof(LVTILEINFO));
                 info.cColumns = this.TileColumns.Length;
-                info.puColumns = ptr.ToInt32();
+                info.puColumns = ptr;
                 info.iItem = item.Index;
 
                 SendMessage(this.Handle, LVM_SETTILEINFO, IntPtr.Zero, ref info);

@@ -410,6 +410,7 @@ namespace Twixplorer
 					public IncludeItem Parent { get; set; }
 					public virtual void SubAction(ActionContext context)
 					{
+						System.Diagnostics.Process.Start(Parent.Text);
 					}
 					public static Service Factory(string uri)
 					{
@@ -1068,7 +1069,7 @@ namespace Twixplorer
 									var tempFileName = Path.GetTempFileName();
 
 									web.DownloadFile(remoteUri, tempFileName);
-									var localUri = "file:///" + tempFileName;
+									var localUri = new System.Uri(tempFileName).AbsoluteUri;
 									image.fileNames.Add(GenerateFileName(saveFileName));
 									image.imageUris.Add(localUri);
 								}

@@ -249,7 +249,7 @@ namespace Twixplorer
             {
                 foreach (var tweet in tweets)
                 {
-                    if (tweet.IsFiltered)
+                    if (Program.IsFiltering(tweet))
                         continue;
                     TwitterItem listed;
                     if (tweet.HasId && items.TryGetValue(tweet.Id, out listed))
@@ -258,8 +258,6 @@ namespace Twixplorer
                         continue;
                     }
                     var item = new TwitterItem(tweet, settings.ShowUserIcon, settings.ShowFullText);
-                    if (!item.Visible)
-                        continue;
                     if (tweet.HasId)
                         items[tweet.Id] = item;
                     listView.Add(item);

@@ -405,7 +405,7 @@ namespace Twixplorer
 
 	            public class Service
 	            {
-					private static readonly Regex TwitterUriPattern = new Regex(@"https?://(?:twitter\.com/(#!/)?(?<user>[^/]+)((?:/status(?:es)?/(?<id>\d+)|(?:/(?<list>\w+)))|(?<favorites>/favorites))?|twta\.jp/(?<user>[^/]+)(?:/(?<id>\d+))?)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+					private static readonly Regex TwitterUriPattern = new Regex(@"https?://(?:twitter\.com/(#!/)?(?<user>[^/]+)((?<favorites>/favorites)|(?:/status(?:es)?/(?<id>\d+)|(?:/(?<list>\w+))))?|twta\.jp/(?<user>[^/]+)(?:/(?<id>\d+))?)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 					public virtual bool NeedFormWindow { get { return false; } }
 					public IncludeItem Parent { get; set; }
 					public virtual void SubAction(ActionContext context)

@@ -213,6 +213,7 @@ namespace Twixplorer
                 this.Type = TypeEnum.Tweet;
                 this.TypeText = "Tweet ファイル";
                 this.extension = ".twt";
+                this.Owner = "";
             }
 
             if (this.Status.IsRetweet)

@@ -135,12 +135,12 @@ namespace Twixplorer.Tests
             TestEnvironment.Initialize();
             var paths = Files.Select(Program.GetAbsolutePath).ToArray();
             var saved = paths.Select(p => File.Exists(p) ? File.ReadAllBytes(p) : null).ToArray();
+            foreach (var p in paths.Take(2))
+                File.Delete(p);
             // With no files, Load returns the shared default column objects; LoadOld updates them in place.
-            var defaults = WithoutFiles(paths, ApplicationConfig.Load).WindowColumns.Select(c => new { c, s = c.ToString() }).ToList();
+            var defaults = ApplicationConfig.Load().WindowColumns.Select(c => new { c, s = c.ToString() }).ToList();
             try
             {
-                foreach (var p in paths.Take(2))
-                    File.Delete(p);
                 test();
             }
             finally
@@ -154,14 +154,6 @@ namespace Twixplorer.Tests
                 }
                 defaults.ForEach(d => d.c.Update(d.s));
             }
-        }
-
-        private static T WithoutFiles<T>(string[] paths, Func<T> body)
-        {
-            var moved = paths.Take(2).Where(File.Exists).ToList();
-            moved.ForEach(p => File.Move(p, p + ".bak"));
-            try { return body(); }
-            finally { moved.ForEach(p => File.Move(p + ".bak", p)); }
         }
 
         [Fact]

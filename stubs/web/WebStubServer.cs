@@ -159,7 +159,7 @@ namespace WebStub
             header.AppendFormat("Content-Length: {0}\r\n", body.Length);
             if (location != null)
                 header.AppendFormat("Location: {0}\r\n", location);
-            header.Append("Connection: close\r\n\r\n");
+            header.Append("Connection: close\r\nProxy-Connection: close\r\n\r\n");
             byte[] bytes = Encoding.ASCII.GetBytes(header.ToString());
             stream.Write(bytes, 0, bytes.Length);
             if (method != "HEAD")

@@ -265,7 +265,7 @@ namespace Twixplorer.Tests
         [InlineData(10008, "http://twitter.com/alice/status/10003", "alice's Replies", new[] { 10001, 10002, 10003 })]
         [InlineData(10009, "http://twitter.com/alice/favorites", "alice's Favorites", new[] { 10004, 10008, 10011 })]
         [InlineData(10010, "http://twitter.com/alice/friends", "@alice/friends", new[] { 10002, 10004, 10005, 10008, 10009,
-            10011, 10018, 10019, 10020, 10021, 10022, 10023, 10024, 10026, 10027, 10029, 10030, 10031, 10032 })]
+            10011, 10018, 10019, 10020, 10021, 10022, 10023, 10024, 10026, 10027, 10029, 10030, 10031, 10032, 10040, 10041 })]
         public void TwitterLinkOpensItsWindow(int id, string link, string title, int[] ids)
         {
             var form = Open(new SearchTimeline(Account, new SearchTimeline.Query { Text = "twitter.com/alice", IsIncludeRetweets = true }));

@@ -73,7 +73,7 @@ namespace Twixplorer
 
             listView.Sorting = settings.SortOrder;
             listView.SortColumn = Math.Max(0, Math.Min(settings.SortColumn, ColumnNames.Length - 1));
-            SetView(View.Details);
+            SetView(settings.View);
             showUserIconItem.Checked = settings.ShowUserIcon;
             showFullTextItem.Checked = settings.ShowFullText;
 
@@ -201,6 +201,7 @@ namespace Twixplorer
             settings.SortColumn = listView.SortColumn;
             settings.SortOrder = listView.Sorting;
             settings.WindowFullScreen = WindowState == FormWindowState.Maximized;
+            settings.View = listView.View;
             settings.WindowSize = WindowState == FormWindowState.Normal ? Size : RestoreBounds.Size;
 
             timeline.PropertyChanged -= timeline_PropertyChanged;

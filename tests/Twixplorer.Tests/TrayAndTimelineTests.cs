@@ -339,6 +339,7 @@ namespace Twixplorer.Tests
                 WaitForWindow("Mentions");
                 ClickMainMenu(form, "表示(&V)", "ユーザーアイコンを表示(&U)");
                 ClickMainMenu(form, "表示(&V)", "全文を表示(&T)");
+                ClickMainMenu(form, "表示(&V)", "一覧(&L)");
                 Find(Opening(((SortableListView)List(form)).HeaderContextMenuStrip), "種類").PerformClick();
                 var columnClick = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.NonPublic | BindingFlags.Instance);
                 columnClick.Invoke(List(form), new object[] { new ColumnClickEventArgs(4) });
@@ -356,6 +357,7 @@ namespace Twixplorer.Tests
                 Assert.True(list.Columns[1].Width > 0);
                 Assert.Equal(4, list.SortColumn);
                 Assert.Equal(SortOrder.Descending, list.Sorting);
+                Assert.Equal(View.List, list.View);
                 Assert.True(Row(list.FindForm(), 10003).ShowFullText);
             }
             finally

@@ -57,12 +57,7 @@ namespace Twixplorer.Utils
                 using (var web = new WebClient())
                 {
                     for (int i = 0; i < uris.Count; ++i)
-                    {
-                        if (uris[i].StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-                            File.Copy(GetLocalPath(uris[i]), paths[i], true);
-                        else
-                            web.DownloadFile(uris[i], paths[i]);
-                    }
+                        web.DownloadFile(uris[i], paths[i]);
                 }
                 return true;
             }
@@ -70,15 +65,6 @@ namespace Twixplorer.Utils
             {
                 return false;
             }
-        }
-
-        /// <summary>
-        /// "file:///" + a temporary file's path (pixiv's pages), as Windows and as Unix paths
-        /// </summary>
-        private static string GetLocalPath(string uri)
-        {
-            string path = uri.Substring("file:".Length).TrimStart('/');
-            return Path.DirectorySeparatorChar == '/' ? "/" + path : path;
         }
 
         /// <summary>

@@ -76,7 +76,6 @@ namespace Twixplorer
         public SortOrder SortOrder { get; set; }
         public Size WindowSize { get; set; }
         public Boolean WindowFullScreen { get; set; }
-        public View View { get; set; }
         public String FileSaveDirectory { get; set; }
         public Int32 BalloonAutoCloseDelay { get; set; }
 
@@ -90,7 +89,6 @@ namespace Twixplorer
             this.SortOrder = SortOrder.Ascending;
             this.WindowSize = new Size(824, 442);
             this.WindowFullScreen = false;
-            this.View = View.Details;
             this.FileSaveDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             this.BalloonAutoCloseDelay = 3000;
         }

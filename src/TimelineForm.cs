@@ -73,7 +73,7 @@ namespace Twixplorer
 
             listView.Sorting = settings.SortOrder;
             listView.SortColumn = Math.Max(0, Math.Min(settings.SortColumn, ColumnNames.Length - 1));
-            SetView(settings.View);
+            SetView(View.Details);
             showUserIconItem.Checked = settings.ShowUserIcon;
             showFullTextItem.Checked = settings.ShowFullText;
 
@@ -194,16 +194,19 @@ namespace Twixplorer
             timeline.Start();
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
             var settings = Program.UserSettings;
             SaveColumns();
             settings.SortColumn = listView.SortColumn;
             settings.SortOrder = listView.Sorting;
             settings.WindowFullScreen = WindowState == FormWindowState.Maximized;
-            settings.View = listView.View;
             settings.WindowSize = WindowState == FormWindowState.Normal ? Size : RestoreBounds.Size;
+            base.OnFormClosing(e);
+        }
 
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
             timeline.PropertyChanged -= timeline_PropertyChanged;
             timeline.StatusReceived -= timeline_StatusReceived;
             timeline.Dispose();

@@ -329,7 +329,7 @@ namespace Twixplorer.Tests
             var config = Program.GetAbsolutePath("Setting/Application.config");
             var accounts = Program.GetAbsolutePath("Setting/Accounts.xml");
             var accountsText = File.ReadAllText(accounts);
-            SetSettings(ApplicationConfig.Load());
+            var tray = StartTray();
             // The defaults' column objects are shared: put their values back afterwards.
             var columns = Program.UserSettings.WindowColumns.ToList();
             var columnValues = columns.Select(c => c.ToString()).ToList();
@@ -339,13 +339,13 @@ namespace Twixplorer.Tests
                 WaitForWindow("Mentions");
                 ClickMainMenu(form, "表示(&V)", "ユーザーアイコンを表示(&U)");
                 ClickMainMenu(form, "表示(&V)", "全文を表示(&T)");
-                ClickMainMenu(form, "表示(&V)", "一覧(&L)");
                 Find(Opening(((SortableListView)List(form)).HeaderContextMenuStrip), "種類").PerformClick();
                 var columnClick = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.NonPublic | BindingFlags.Instance);
                 columnClick.Invoke(List(form), new object[] { new ColumnClickEventArgs(4) });
                 columnClick.Invoke(List(form), new object[] { new ColumnClickEventArgs(4) });
-                form.Close();
+                form.Size = new System.Drawing.Size(700, 400);
                 File.Delete(accounts);
+                ClickTray(tray, "終了");           // the window stays open: Mono's Application.Exit raises only FormClosing
                 Program.UserSettings.Save();   // Main, after the Exit item ends Application.Run
 
                 Assert.True(File.Exists(config));
@@ -357,7 +357,7 @@ namespace Twixplorer.Tests
                 Assert.True(list.Columns[1].Width > 0);
                 Assert.Equal(4, list.SortColumn);
                 Assert.Equal(SortOrder.Descending, list.Sorting);
-                Assert.Equal(View.List, list.View);
+                Assert.Equal(new System.Drawing.Size(700, 400), list.FindForm().Size);
                 Assert.True(Row(list.FindForm(), 10003).ShowFullText);
             }
             finally

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Twixplorer
@@ -29,12 +30,23 @@ namespace Twixplorer
             this.startThread.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public sealed override void Reload()
         {
             if (reloadThread != null && reloadThread.IsAlive)
                 return;
 
-            this.reloadThread = new Thread(ReloadLogic);
+            this.reloadThread = new Thread(() =>
+            {
+                try
+                {
+                    ReloadLogic();
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    MessageBalloon.ShowErrorBalloon(account, "タイムライン取得でエラーが発生しました", ex);
+                }
+            });
             this.reloadThread.Start();
         }
 

@@ -20,8 +20,9 @@ namespace Twixplorer
             {
                 var status = account.Caches.ContainsKey(statusId)
                     ? account.Caches[statusId]
-                    : account.GetTwitterStatusWrapper(TwitterStatus.Show(account.OAuthTokens, statusId).ResponseObject, true);
-                screenName = status.User.ScreenName;
+                    : TwitterStatus.Show(account.OAuthTokens, statusId).ResponseObject is TwitterStatus shown ? account.GetTwitterStatusWrapper(shown, true) : null;
+                // A status that can't be shown leaves the name empty; the first reload reports the error.
+                screenName = status == null ? screenName : status.User.ScreenName;
             }
             propertyScreenName = screenName;
             this.screenName = screenName;

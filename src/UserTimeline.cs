@@ -42,8 +42,9 @@ namespace Twixplorer {
         return;
       }
 			OnStatusReceivedCollection(status.ResponseObject);
-      // The numeric id is taken from the author of the first returned status.
-      id = status.ResponseObject.First().User.Id;
+      // The numeric id is taken from the author of the first returned status, or looked up by
+      // name for a user who has posted nothing.
+      id = status.ResponseObject.Any() ? status.ResponseObject.First().User.Id : TwitterUser.Show(account.OAuthTokens, propertyScreenName).ResponseObject.Id;
     }
 
     protected override TwitterStream InitializeStream() {

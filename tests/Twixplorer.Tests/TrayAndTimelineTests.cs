@@ -218,6 +218,31 @@ namespace Twixplorer.Tests
         }
 
         [Fact]
+        public void UserWhoHasPostedNothingShowsTheirNextStatus()
+        {
+            var timeline = new UserTimeline(Account, "follower04");
+            var form = Open(timeline);
+            Assert.True(TestEnvironment.WaitUntil(() => timeline.id == 2004), "balloons: " + TestEnvironment.TakeBalloons());
+            System.Threading.Thread.Sleep(500);   // the stream's first look at the store
+            var tokens = new OAuthTokens { AccessToken = "follower04-token", AccessTokenSecret = "follower04-secret" };
+            var added = TwitterStatus.Update(tokens, "My first status").ResponseObject;
+            Assert.Equal("My first status", Row(form, added.Id).Status.Text);
+        }
+
+        [Theory]
+        [InlineData("list", "The specified list could not be found.")]        // thrown by the reload
+        [InlineData("replies", "リプライ/RTツリーの取得中にエラーが発生しました")]   // a status that can't be shown
+        public void TimelineThatCannotBeHadSaysSoInABalloon(string kind, string balloon)
+        {
+            if (kind == "list")
+                TimelineForm.ShowList(Account, "alice", "nosuchlist");
+            else
+                TimelineForm.ShowReplies(Account, "", 99999);
+            string said = "";
+            Assert.True(TestEnvironment.WaitUntil(() => (said += TestEnvironment.TakeBalloons()).Contains(balloon)), "balloons: " + said);
+        }
+
+        [Fact]
         public void FollowersReloadBringsTheNextPage()
         {
             ClickTray(StartTray(), "twix_user", "Followers");

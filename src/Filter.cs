@@ -36,6 +36,7 @@ namespace Twixplorer
                 }
                 catch(Exception)
                 {
+                    pattern = source;
                     Mode = ModeEnum.Text;
                 }
             }

@@ -111,12 +111,12 @@ namespace Twixplorer
                 // the sort column to BackColor and greys TileColumns.
                 if (this.IsChangingTo(base.View, value, View.Details))
                 {
-                    sortColumnIndexes = new int[] { this.SortColumn };
+                    sortColumnIndexes = this.SortColumn == -1 ? new int[0] : new int[] { this.SortColumn };
                     sortColumnColor = SortColumnBackColor;
                 }
                 else if (this.IsChangingFrom(View, value, View.Details))
                 {
-                    sortColumnIndexes = new int[] { this.SortColumn };
+                    sortColumnIndexes = this.SortColumn == -1 ? new int[0] : new int[] { this.SortColumn };
                     sortColumnColor = this.BackColor;
                 }
 
@@ -203,7 +203,8 @@ namespace Twixplorer
                 {
                     foreach (ListViewItem sub in this.Items)
                     {
-                        sub.SubItems[this.SortColumn].BackColor = this.BackColor;
+                        if (this.SortColumn != -1)
+                            sub.SubItems[this.SortColumn].BackColor = this.BackColor;
                         sub.SubItems[value].BackColor = SortColumnBackColor;
                     }
                     this.sorter.Column = value;
@@ -222,9 +223,10 @@ namespace Twixplorer
             switch (this.View)
             {
                 case View.Details:
-                    // In Details view this indexes SubItems by SortColumn, so a valid sort column
-                    // must already be set.
-                    item.SubItems[this.SortColumn].BackColor = SortColumnBackColor;
+                    // In Details view this indexes SubItems by SortColumn; before any sort column
+                    // is set (-1) nothing is tinted.
+                    if (this.SortColumn != -1)
+                        item.SubItems[this.SortColumn].BackColor = SortColumnBackColor;
                     break;
                 case View.Tile:
                     foreach (var i in this.TileColumns) item.SubItems[i].ForeColor = TileColumnForeColor;

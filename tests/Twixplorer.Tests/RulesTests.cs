@@ -18,7 +18,7 @@ namespace Twixplorer.Tests
         [InlineData("user=^alice$", 10001, true)]         // the mode is case-insensitive
         [InlineData("Text=Coffee first", 10001, true)]
         [InlineData("Coffee first", 10001, true)]         // no "=": Text
-        [InlineData("Bogus=Coffee first", 10001, true)]   // unknown mode: Text, pattern after "="
+        [InlineData("Bogus=Coffee first", 10001, false)]  // unknown mode: the whole rule is the Text pattern
         [InlineData("Source=OtherClient", 10002, true)]
         [InlineData("Source=OtherClient", 10001, false)]
         [InlineData("Link=example\\.com/page", 10005, true)]
@@ -249,10 +249,12 @@ namespace Twixplorer.Tests
             {
                 list.Columns.Add("Name");
                 list.Columns.Add("Size");
-                list.SortColumn = 0;
+                // No sort column yet (-1): adding, switching the view and the first click work.
                 list.Add(Item("a", "a", null, 2));
                 list.Add(Item("b", "b", null, 3));
                 list.Add(Item("c", "c", null, 1));
+                list.View = View.Tile;
+                list.View = View.Details;
                 Func<string> order = () => string.Concat(list.Items.Cast<ListViewItem>().Select(i => i.Text));
 
                 list.ClickColumn(1);

@@ -356,6 +356,7 @@ namespace Twixplorer
 							request.Timeout = 10000;
 							var response = request.GetResponse();
 							var headers = response.Headers;
+							response.Close();
 							if (headers["Location"] == null)
 								break;
 							uri = headers["Location"];
@@ -653,6 +654,7 @@ namespace Twixplorer
 							var response = request.GetResponse();
 							Host = response.ResponseUri.Host;
 							var match = Regex.Match(response.ResponseUri.LocalPath, @"/post/(?<id>\d+)");
+							response.Close();
 							Id = Convert.ToDecimal(match.Groups["id"].Value);
 						}
 
@@ -938,6 +940,9 @@ namespace Twixplorer
 
 								Match source = MatchSource(sourceUri);
 								imageUri = source.Groups[@"uri"].Value;
+								fileName = null;
+								if (!source.Success)
+									return false;
 								image.userName = source.Groups["userName"].Value ?? image.userName;
 								if (!System.Uri.IsWellFormedUriString(imageUri, UriKind.Absolute))
 									imageUri = new System.Uri(new System.Uri(sourceUri), imageUri).AbsoluteUri;
@@ -1151,6 +1156,7 @@ namespace Twixplorer
 								request.Method = "HEAD";
 								var response = request.GetResponse();
 								uri = response.ResponseUri.AbsoluteUri;
+								response.Close();
 								if (!(matchUri = pipe.Match(uri)).Success)
 								{
 									MessageBalloon.ShowErrorBalloon(context.ListViewItem, @"画像", "サービスが不明です");
@@ -1201,7 +1207,7 @@ namespace Twixplorer
 									m=>string.Format(@"http://www.mobypicture.com/user/{0}/view/{1}/sizes/full", m.Groups[1].Value, m.Groups[2].Value)),
 								new ServiceExtractor("Lockerz(Plixi)",	@"https?://((lockerz\.com/s)|(m\.)?plixi\.com/p)/(?<id>\d*)",
 									@"<img id=""photo"" src=""(?<uri>[^""]+)"""),
-								new ServiceExtractor("Drawr",	@"https?://drawr\.net/show\.php\?id=\d*",
+								new ServiceExtractor("Drawr",	@"https?://drawr\.net/show\.php\?id=\d*(?!\d|#rid)",
 									@"<a href=""#"" name=""draws"" jsel_plyr_tgl.*?><img src=""(?<uri>[^""]+)"" alt="""" />"),
 								new ServiceExtractor("Instagram",		@"https?://instagr\.am/p/[^/]+/",
 									@"<img ((class=""photo"" src=""(?<uri>[^""]+)"")|(src=""(?<uri>[^""]+)"" class=""photo"")) />"),

@@ -347,6 +347,7 @@ namespace Twixplorer.Tests
             "<tumblr><posts><post id=\"11\" type=\"video\" reblog-key=\"k\"/></posts></tumblr>", "Tumblr: プレビューできないリブログ形式です")]
         [InlineData("http://tmblr.co/Zgone", null, null, "Tumblr: 短縮URLの展開中にエラーが発生しました")]
         [InlineData("http://movapic.com/pic/ab12", null, null, "画像: 画像が取得できませんでした")]
+        [InlineData("http://photozou.jp/photo/show/777/889", "http://photozou.jp/photo/photo_only/777/889", "<p>no picture</p>", "画像: 画像が取得できませんでした")]
         [InlineData("http://www.pixiv.net/member_illust.php?mode=medium&illust_id=7", "http://iphone.pxv.jp/iphone/illust.php?illust_id=7", "", "pixiv: 画像データが取得できませんでした")]
         public void LinksThatCannotBePreviewedSayWhy(string link, string page, string content, string balloon)
         {

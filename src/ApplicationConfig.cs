@@ -57,7 +57,7 @@ namespace Twixplorer
         private static readonly WindowColumn[] DefaultColumnSetting =
             new WindowColumn[]
             {
-                new WindowColumn("Name", 192, 1, true),
+                new WindowColumn("Name", 192, 0, true),
                 new WindowColumn("Creator", 96, 5, true),
                 new WindowColumn("Owner", 96, 6, true),
                 new WindowColumn("Type", 96, 2, true),

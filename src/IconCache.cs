@@ -76,7 +76,7 @@ namespace Twixplorer {
       AddIcons(ReblogIcon, shell32, shell32PageCopyIndex, ReblogShortcutIcon, txtXmarks);
       AddIcons(PictIcon, PictureViewer, PictureViewerIndex, PictShortcutIcon, txtXmarks);
       AddIcons(FolderIcon, shell32, shell32FolderIndex, FolderShortcutIcon, txtXmarks); 
-      AddIcons(InternetIcon, "C:\\WINDOWS\\system32\\url.dll", 0, InternetShortcutIcon, txtXmarks);
+      AddIcons(InternetIcon, Path.Combine(Environment.SystemDirectory, "url.dll"), 0, InternetShortcutIcon, txtXmarks);
       AddIcons(PictFolderIcon, shell32, shell32PictFolderIndex, PictFolderShortcutIcon, txtXmarks);
       // The user-group icon has only a plain entry and no shortcut variant.
       AddIcons(UserGroupIcon, shell32, shell32UserGroupIndex);
@@ -139,7 +139,7 @@ namespace Twixplorer {
       return new[] { smallIcon.ToBitmap(), largeIcon.ToBitmap() };
     }
     
-    private const string shell32 = "C:\\WINDOWS\\system32\\Shell32.dll";
+    private static readonly string shell32 = Path.Combine(Environment.SystemDirectory, "Shell32.dll");
     private const int shell32TxtIndex = 70;
     private const int shell32TxtXmarksIndex = 29;
     private const int shell32PageCopyIndex = 72;
@@ -147,7 +147,7 @@ namespace Twixplorer {
     private const int shell32PictFolderIndex = 127;
     private const int shell32UserGroupIndex = 111;
 
-    private const string PictureViewer = "C:\\WINDOWS\\system32\\shimgvw.dll";
+    private static readonly string PictureViewer = Path.Combine(Environment.SystemDirectory, "shimgvw.dll");
     private const int PictureViewerIndex = 3;
 
     /// <summary>
@@ -188,9 +188,10 @@ namespace Twixplorer {
 
       Image img;
       try {
-        img = Image.FromFile(file);
+        using (var fileImage = Image.FromFile(file)) img = new Bitmap(fileImage);
       }
       catch (Exception) {
+        File.Delete(file);
         return key;
       }
       try {

@@ -45,7 +45,7 @@ namespace Twixplorer {
                             newestImage = id;
 
                         DateTime createdDate = DateTime.ParseExact(CreatedDatePattern.Match(match.Value).Groups[1].Value, @"MMM dd, yyyy \a\t hh:mm tt", culture);
-                        createdDate = DateTime.SpecifyKind(createdDate, DateTimeKind.Local);
+                        createdDate = DateTime.SpecifyKind(createdDate.AddHours(-9), DateTimeKind.Utc).ToLocalTime();
 
                         base.OnStatusReceived(new PseudoTweet(0, String.Format("{0} {1}", text, id), user, "", createdDate));
                     }

@@ -300,12 +300,14 @@ namespace Twixplorer
         protected override ReadOnlyCollection<IncludeItem> CreateIncludeItems()
         {
             var list = new List<IncludeItem>();
-            if (this.status.Entities == null)
+            // A retweet's items come from the original, whose Text is the one shown.
+            var entities = (this.IsRetweet ? this.retweetedStatus.status : this.status).Entities;
+            if (entities == null)
             {
                 return base.CreateIncludeItems();
             }
 
-            foreach (var item in this.status.Entities)
+            foreach (var item in entities)
             {
                 if (item is TwitterMediaEntity)
                 {

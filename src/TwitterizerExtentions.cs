@@ -22,7 +22,7 @@ namespace Twixplorer {
     /// `mode` is the action word used in every message.
     /// </summary>
     private static void BlockOrSpam(TwitterUser user, Account account, string mode, Func<OAuthTokens, string, OptionalProperties, TimeSpan, Action<TwitterResponse<TwitterUser>>, IAsyncResult> command) {
-      var iwin = MessageBox.Show(null, string.Format("{0}を本当に{1}してもよろしいですか？", user.ScreenName, mode), "スパム報告", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+      var iwin = MessageBox.Show(null, string.Format("{0}を本当に{1}してもよろしいですか？", user.ScreenName, mode), mode, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
       // Cancel sends nothing. OK is not the default button, so pressing Enter does not confirm.
       if (iwin == DialogResult.Cancel) return;
 

@@ -131,7 +131,7 @@ namespace Twixplorer
         /// </summary>
         readonly ColumnSetting[] DefaultColumnSetting =
             {
-                new ColumnSetting(192, 1, true),
+                new ColumnSetting(192, 0, true),
                 new ColumnSetting(96, 5, true),
                 new ColumnSetting(96, 6, true),
                 new ColumnSetting(96, 2, true),

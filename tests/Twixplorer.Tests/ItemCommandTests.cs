@@ -64,11 +64,11 @@ namespace Twixplorer.Tests
         public void UserMenuBlockAndReportSpamAfterConfirming(string command, string element)
         {
             var form = Open(new MentionsTimeline(Account));
-            WhenShown("スパム報告", box => ClickButton(box, "Cancel"));
+            WhenShown(command, box => ClickButton(box, "Cancel"));
             ClickItem(form, 10003, "@alice(&U)", "その他のアクション", command);
             Assert.False(Has(element, "target", "1002")(Store()));
 
-            WhenShown("スパム報告", box => ClickButton(box, "OK"));
+            WhenShown(command, box => ClickButton(box, "OK"));
             ClickItem(form, 10003, "@alice(&U)", "その他のアクション", command);
             AssertStore(Has(element, "target", "1002"), element);
             Assert.True(Ballooned("aliceを" + command + "しました"), balloons);

@@ -111,14 +111,17 @@ namespace Twixplorer
                 // the sort column to BackColor and greys TileColumns.
                 if (this.IsChangingTo(base.View, value, View.Details))
                 {
-                    sortColumnIndexes = this.SortColumn == -1 ? new int[0] : new int[] { this.SortColumn };
+                    sortColumnIndexes = new int[] { this.SortColumn };
                     sortColumnColor = SortColumnBackColor;
                 }
                 else if (this.IsChangingFrom(View, value, View.Details))
                 {
-                    sortColumnIndexes = this.SortColumn == -1 ? new int[0] : new int[] { this.SortColumn };
+                    sortColumnIndexes = new int[] { this.SortColumn };
                     sortColumnColor = this.BackColor;
                 }
+                // With no sort column yet (-1) there is no sort column to recolour.
+                if (this.SortColumn == -1)
+                    sortColumnIndexes = new int[0];
 
                 var tileColumnIndexes = new int[0];
                 var tileColumnColor = Color.Black;

@@ -24,7 +24,7 @@ namespace Twixplorer
         bool HasShowImageList { get; }
 
         void ShowImageList(Account account);
-        void SaveImage(Account account, object ballonTarget, int page, bool autoSave);
-        void SaveAllImages(Account account, object ballonTarget, bool autoSave);
+        void SaveImage(Account account, object balloonTarget, int page, bool autoSave);
+        void SaveAllImages(Account account, object balloonTarget, bool autoSave);
     }
 }

@@ -4,19 +4,19 @@ namespace Twixplorer
 {
     public static class ImagePreviewableExtention
     {
-        public static void SaveImage(this ImagePreviewable self, Account account, object ballonTarget, Int32 page, Boolean autoSave)
+        public static void SaveImage(this ImagePreviewable self, Account account, object balloonTarget, Int32 page, Boolean autoSave)
         {
-            SaveImage(ballonTarget, "保存", autoSave,
+            SaveImage(balloonTarget, "保存", autoSave,
                 () => Utils.Network.SaveImage(account, self.ImageLocations[page], self.FileNames[page], self.ScreenName, autoSave));
         }
 
-        public static void SaveAllImages(this ImagePreviewable self, Account account, object ballonTarget, Boolean autoSave)
+        public static void SaveAllImages(this ImagePreviewable self, Account account, object balloonTarget, Boolean autoSave)
         {
-            SaveImage(ballonTarget, "一括保存", autoSave,
-                () => Utils.Network.SaveMiltipleImage(account, self.ImageLocations, self.FileNames, self.ScreenName, autoSave));
+            SaveImage(balloonTarget, "一括保存", autoSave,
+                () => Utils.Network.SaveMultipleImage(account, self.ImageLocations, self.FileNames, self.ScreenName, autoSave));
         }
 
-        private static void SaveImage(object ballonTarget, String commandName, Boolean autoSave, Func<Boolean?> saveImage)
+        private static void SaveImage(object balloonTarget, String commandName, Boolean autoSave, Func<Boolean?> saveImage)
         {
             Boolean? result = saveImage();
             if (result == null)
@@ -25,12 +25,12 @@ namespace Twixplorer
             if (result == true)
             {
                 if (autoSave)
-                    MessageBalloon.ShowInfoBalloon(ballonTarget, "画像", String.Format("自動{0}しました\r\n\r\n保存先：{1}", commandName, Program.UserSettings.FileSaveDirectory));
+                    MessageBalloon.ShowInfoBalloon(balloonTarget, "画像", String.Format("自動{0}しました\r\n\r\n保存先：{1}", commandName, Program.UserSettings.FileSaveDirectory));
                 else
-                    MessageBalloon.ShowInfoBalloon(ballonTarget, "画像", String.Format("{0}しました", commandName));
+                    MessageBalloon.ShowInfoBalloon(balloonTarget, "画像", String.Format("{0}しました", commandName));
             }
             else
-                MessageBalloon.ShowInfoBalloon(ballonTarget, "画像", String.Format("{0}に失敗しました", commandName));
+                MessageBalloon.ShowInfoBalloon(balloonTarget, "画像", String.Format("{0}に失敗しました", commandName));
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Twixplorer.Utils
             return Download(new[] { uri }, new[] { path });
         }
 
-        public static bool? SaveMiltipleImage(Account account, IList<string> uris, IList<string> fileNames, string screenName, bool autoSave)
+        public static bool? SaveMultipleImage(Account account, IList<string> uris, IList<string> fileNames, string screenName, bool autoSave)
         {
             string directory = Program.UserSettings.FileSaveDirectory;
             if (!autoSave)

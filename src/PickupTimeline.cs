@@ -75,7 +75,7 @@ namespace Twixplorer
                     }
                 }
 
-                // cannnot create anonymous method because m is modified in the loop.
+                // cannot create anonymous method because m is modified in the loop.
                 string text = m.Groups["text"].Value;
                 // remove a or span element.
                 text = Regex.Replace(text, "<(a|span) [^>]*>|</(a|span)>", "");

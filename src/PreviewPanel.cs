@@ -25,12 +25,12 @@ namespace Twixplorer {
 			public string Title { get; set; }
 			public string Uri { get; set; }
 
-			public void SaveImage(Account account, object ballonTarget, int page, bool autoSave) {
-				ImagePreviewableExtention.SaveImage(this, account, ballonTarget, page, autoSave);
+			public void SaveImage(Account account, object balloonTarget, int page, bool autoSave) {
+				ImagePreviewableExtention.SaveImage(this, account, balloonTarget, page, autoSave);
 			}
 
-			public void SaveAllImages(Account account, object ballonTarget, bool autoSave) {
-				ImagePreviewableExtention.SaveAllImages(this, account, ballonTarget, autoSave);
+			public void SaveAllImages(Account account, object balloonTarget, bool autoSave) {
+				ImagePreviewableExtention.SaveAllImages(this, account, balloonTarget, autoSave);
 			}
 
 			public bool HasShowImageList {

@@ -15,7 +15,7 @@ namespace Twixplorer
     static class Program
     {
         public static ApplicationConfig UserSettings { get; private set; }
-        private static readonly String AssenblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static readonly String AssemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private static IList<Filter> filters;
         private static Boolean versionChecked = false;
 
@@ -75,7 +75,7 @@ namespace Twixplorer
 
         public static String GetAbsolutePath(String path)
         {
-            return Path.Combine(AssenblyDirectory, path);
+            return Path.Combine(AssemblyDirectory, path);
         }
 
         public static String ConvertToSingleLineControlText(String source)

@@ -359,11 +359,11 @@ namespace Twixplorer
                     UpdateLater(targets);
                 });
             }
-            if (status.IsDetetable(screenName))
+            if (status.IsDeletable(screenName))
             {
                 menu.Add("削除(&D)", null, (s, a) =>
                 {
-                    foreach (var item in selected.Where(item => item.Status.IsDetetable(screenName)))
+                    foreach (var item in selected.Where(item => item.Status.IsDeletable(screenName)))
                     {
                         item.Status.Delete(Account);
                         items.Remove(item.Status.Id);

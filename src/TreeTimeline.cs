@@ -162,7 +162,7 @@ namespace Twixplorer
                     }
                     else
                     {
-                        item = collection.FirstOrDefault(s => s.Id <= statusId && GetRTSimular(s.Text, findRTText) >= 50);
+                        item = collection.FirstOrDefault(s => s.Id <= statusId && GetRTSimilarity(s.Text, findRTText) >= 50);
                     }
                     if (item == null)
                     {
@@ -231,7 +231,7 @@ namespace Twixplorer
             return retval;
         }
 
-        int GetRTSimular(string source, string value)
+        int GetRTSimilarity(string source, string value)
         {
             if (source.StartsWith(value))
             {

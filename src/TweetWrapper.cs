@@ -117,7 +117,7 @@ namespace Twixplorer
 		/// <summary>
 		/// 削除可能か
 		/// </summary>
-		public virtual bool IsDetetable(string screenName)
+		public virtual bool IsDeletable(string screenName)
 		{
 			return false;
 		}
@@ -1286,19 +1286,19 @@ namespace Twixplorer
 
 						protected virtual bool PrepareImage(ActionContext context) { return extractor.PrepareImage(this, match, context); }
 
-						public virtual void SaveImage(Account account, object ballonTarget, int page, bool autoSave)
+						public virtual void SaveImage(Account account, object balloonTarget, int page, bool autoSave)
 						{
-							ImagePreviewableExtention.SaveImage(this, account, ballonTarget, page, autoSave);
+							ImagePreviewableExtention.SaveImage(this, account, balloonTarget, page, autoSave);
 						}
 						public void SaveAllImages(ActionContext context)
 						{
 							if (!Prepare(context))
 								return;
-							Network.SaveMiltipleImage(context.Account, ImageLocations, FileNames, ScreenName, true);
+							Network.SaveMultipleImage(context.Account, ImageLocations, FileNames, ScreenName, true);
 						}
-						public virtual void SaveAllImages(Account account, object ballonTarget, bool autoSave)
+						public virtual void SaveAllImages(Account account, object balloonTarget, bool autoSave)
 						{
-							ImagePreviewableExtention.SaveAllImages(this, account, ballonTarget, autoSave);
+							ImagePreviewableExtention.SaveAllImages(this, account, balloonTarget, autoSave);
 						}
 
 						public bool HasShowImageList { get { return extractor.HasShowImageList; } }
@@ -1351,7 +1351,7 @@ namespace Twixplorer
             }
 
             #region Actions
-            public override bool IsDetetable(string screenName)
+            public override bool IsDeletable(string screenName)
             {
                 if (!HasId)
                     return false;

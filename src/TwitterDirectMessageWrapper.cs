@@ -83,7 +83,7 @@ namespace Twixplorer
         /// <summary>
         /// Always true, whatever the screen name.
         /// </summary>
-        public override bool IsDetetable(string screenName)
+        public override bool IsDeletable(string screenName)
         {
             return true;
         }

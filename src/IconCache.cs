@@ -71,13 +71,13 @@ namespace Twixplorer {
 
       // The overlay mark is extracted once as a small/large pair and drawn onto every shortcut
       // variant below.
-      var txtXmarks = ExtractIcon(shell32, shell32TxtXmarksIndex);
-      AddIcons(TextIcon, shell32, shell32TxtIndex, TextShortcutIcon, txtXmarks);
-      AddIcons(ReblogIcon, shell32, shell32PageCopyIndex, ReblogShortcutIcon, txtXmarks);
-      AddIcons(PictIcon, PictureViewer, PictureViewerIndex, PictShortcutIcon, txtXmarks);
-      AddIcons(FolderIcon, shell32, shell32FolderIndex, FolderShortcutIcon, txtXmarks); 
-      AddIcons(InternetIcon, Path.Combine(Environment.SystemDirectory, "url.dll"), 0, InternetShortcutIcon, txtXmarks);
-      AddIcons(PictFolderIcon, shell32, shell32PictFolderIndex, PictFolderShortcutIcon, txtXmarks);
+      var shortcutMarks = ExtractIcon(shell32, shell32ShortcutMarkIndex);
+      AddIcons(TextIcon, shell32, shell32TxtIndex, TextShortcutIcon, shortcutMarks);
+      AddIcons(ReblogIcon, shell32, shell32PageCopyIndex, ReblogShortcutIcon, shortcutMarks);
+      AddIcons(PictIcon, PictureViewer, PictureViewerIndex, PictShortcutIcon, shortcutMarks);
+      AddIcons(FolderIcon, shell32, shell32FolderIndex, FolderShortcutIcon, shortcutMarks); 
+      AddIcons(InternetIcon, Path.Combine(Environment.SystemDirectory, "url.dll"), 0, InternetShortcutIcon, shortcutMarks);
+      AddIcons(PictFolderIcon, shell32, shell32PictFolderIndex, PictFolderShortcutIcon, shortcutMarks);
       // The user-group icon has only a plain entry and no shortcut variant.
       AddIcons(UserGroupIcon, shell32, shell32UserGroupIndex);
     }
@@ -100,8 +100,8 @@ namespace Twixplorer {
       var icons = ExtractIcon(file, index);
       AddIcons(key, icons);
 
-      var txtIcons = CreateShortcutImages(icons, shortcutMarks);
-      AddIcons(shortcutKey, txtIcons);
+      var shortcutImages = CreateShortcutImages(icons, shortcutMarks);
+      AddIcons(shortcutKey, shortcutImages);
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ namespace Twixplorer {
     
     private static readonly string shell32 = Path.Combine(Environment.SystemDirectory, "Shell32.dll");
     private const int shell32TxtIndex = 70;
-    private const int shell32TxtXmarksIndex = 29;
+    private const int shell32ShortcutMarkIndex = 29;
     private const int shell32PageCopyIndex = 72;
     private const int shell32FolderIndex = 3;
     private const int shell32PictFolderIndex = 127;

@@ -98,21 +98,21 @@ namespace Twixplorer
 
         protected void OnStatusReceivedCollection<T>(IEnumerable<T> collection, Func<T, TweetWrapper> action)
         {
-            var invokeProps = new TweetWrapperEventArgs();
+            var args = new TweetWrapperEventArgs();
             var nextTime = DateTime.Now + TimeSpan.FromSeconds(3);
             foreach (var status in collection)
             {
                 var wrapper = action(status);
                 if (wrapper == null) continue;
-                invokeProps.Tweets.Add(wrapper);
+                args.Tweets.Add(wrapper);
                 if (DateTime.Now >= nextTime)
                 {
                     nextTime = DateTime.Now + TimeSpan.FromSeconds(3);
-                    OnStatusReceived(invokeProps);
-                    invokeProps.Tweets.Clear();
+                    OnStatusReceived(args);
+                    args.Tweets.Clear();
                 }
             }
-            OnStatusReceived(invokeProps);
+            OnStatusReceived(args);
         }
 
         #endregion

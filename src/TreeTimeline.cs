@@ -243,10 +243,10 @@ namespace Twixplorer
             {
                 return 99;
             }
-            var RTMatch = Constants.RTPattern.Match(source);
-            if (RTMatch.Groups["comment"].Success)
+            var rtMatch = Constants.RTPattern.Match(source);
+            if (rtMatch.Groups["comment"].Success)
             {
-                var index = RTMatch.Index;
+                var index = rtMatch.Index;
                 if (index != 0)
                 {
                     source = source.Substring(0, index).TrimEnd();

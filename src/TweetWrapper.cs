@@ -277,8 +277,8 @@ namespace Twixplorer
 						private set;
 					}
 
-					public InformalityRetweet(TweetWrapper parent, string screenName, string text, string comment, string suffix)
-						: base(parent, screenName, text)
+					public InformalityRetweet(TweetWrapper parent, string text, string screenName, string comment, string suffix)
+						: base(parent, text, screenName)
 					{
 						this.Comment = comment;
 						this.Suffix = suffix;

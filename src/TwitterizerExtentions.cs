@@ -22,19 +22,19 @@ namespace Twixplorer {
     /// `mode` is the action word used in every message.
     /// </summary>
     private static void BlockOrSpam(TwitterUser user, Account account, string mode, Func<OAuthTokens, string, OptionalProperties, TimeSpan, Action<TwitterResponse<TwitterUser>>, IAsyncResult> command) {
-      var iwin = MessageBox.Show(null, string.Format("{0}を本当に{1}してもよろしいですか？", user.ScreenName, mode), mode, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+      var result = MessageBox.Show(null, string.Format("{0}を本当に{1}してもよろしいですか？", user.ScreenName, mode), mode, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
       // Cancel sends nothing. OK is not the default button, so pressing Enter does not confirm.
-      if (iwin == DialogResult.Cancel) return;
+      if (result == DialogResult.Cancel) return;
 
       // No extra options are passed, and the timeout is 60 seconds. The callback reads the
       // response's screen name for the success message.
       command(account.OAuthTokens, user.ScreenName, null, TimeSpan.FromSeconds(60),
-        spamResult => {
-          if (spamResult.Result != RequestResult.Success) {
-            MessageBalloon.ShowErrorBalloon(account, mode, "エラーが発生しました。", spamResult.ErrorMessage);
+        response => {
+          if (response.Result != RequestResult.Success) {
+            MessageBalloon.ShowErrorBalloon(account, mode, "エラーが発生しました。", response.ErrorMessage);
           }
           else {
-            MessageBalloon.ShowInfoBalloon(account, mode, string.Format("{0}を{1}しました。", spamResult.ResponseObject.ScreenName, mode));
+            MessageBalloon.ShowInfoBalloon(account, mode, string.Format("{0}を{1}しました。", response.ResponseObject.ScreenName, mode));
           }
         });
     }

@@ -23,28 +23,28 @@ namespace Twixplorer {
 
 		protected override void PreLoad() {
 			// The request is for this screen name's timeline, with 200 passed for the options.
-			var timeline = GetTimelineOptions<UserTimelineOptions>(200);
-			timeline.ScreenName = propertyScreenName;
-      TwitterResponse<TwitterStatusCollection> status;
+			var options = GetTimelineOptions<UserTimelineOptions>(200);
+			options.ScreenName = propertyScreenName;
+      TwitterResponse<TwitterStatusCollection> response;
       // A result of Unknown is retried every three seconds with no limit, updating the account's
       // rate-limit data on each try. Any other result ends the loop.
       while (true) {
-        status = TwitterTimeline.UserTimeline(account.OAuthTokens, timeline);
-        account.UpdateRateLimiting(status.RateLimiting);
-        if (status.Result != RequestResult.Unknown)
+        response = TwitterTimeline.UserTimeline(account.OAuthTokens, options);
+        account.UpdateRateLimiting(response.RateLimiting);
+        if (response.Result != RequestResult.Unknown)
           break;
         Thread.Sleep(TimeSpan.FromSeconds(3));
       }
-      if (status.Result != RequestResult.Success) {
-        MessageBalloon.ShowErrorBalloon(account, string.Format("ユーザが見つかりませんでした：{0}", propertyScreenName), status.ErrorMessage);
+      if (response.Result != RequestResult.Success) {
+        MessageBalloon.ShowErrorBalloon(account, string.Format("ユーザが見つかりませんでした：{0}", propertyScreenName), response.ErrorMessage);
         // On failure nothing is shown in the timeline, and id stays at its previous value, 0 at
         // first.
         return;
       }
-			OnStatusReceivedCollection(status.ResponseObject);
+			OnStatusReceivedCollection(response.ResponseObject);
       // The numeric id is taken from the author of the first returned status, or looked up by
       // name for a user who has posted nothing.
-      id = status.ResponseObject.Any() ? status.ResponseObject.First().User.Id : TwitterUser.Show(account.OAuthTokens, propertyScreenName).ResponseObject.Id;
+      id = response.ResponseObject.Any() ? response.ResponseObject.First().User.Id : TwitterUser.Show(account.OAuthTokens, propertyScreenName).ResponseObject.Id;
     }
 
     protected override TwitterStream InitializeStream() {

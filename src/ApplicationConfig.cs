@@ -32,9 +32,9 @@ namespace Twixplorer
             public WindowColumn(String name, Int32 width, Int32 displayIndex, Boolean visible)
             {
                 this.Name = name;
-                this.Width = Convert.ToInt16(width);
-                this.DisplayIndex = Convert.ToInt16(displayIndex);
-                this.Visible = Convert.ToBoolean(visible);
+                this.Width = width;
+                this.DisplayIndex = displayIndex;
+                this.Visible = visible;
             }
 
             public void Update(String settingString)

@@ -70,7 +70,7 @@ namespace Twixplorer
                     {
                         // A cached wrapper keeps its full data rather than the reduced fields
                         // scraped from the page.
-                        base.OnStatusReceived((TweetWrapper)this.account.Caches[id]);
+                        base.OnStatusReceived(this.account.Caches[id]);
                         continue;
                     }
                 }

@@ -525,7 +525,7 @@ namespace Twixplorer {
 		}
 
 		private void TumblrLikeToolStripMenuItem_Click(object sender, EventArgs e) {
-			var ids = ((string[])Id);
+			var ids = (string[])Id;
 			string uri = string.Format("https://www.tumblr.com/api/like?email={0}&password={1}&post-id={2}&reblog-key={3}", Uri.EscapeDataString(Account.Tumblr.UserId), Uri.EscapeDataString(Account.Tumblr.Password), ids[0], ids[1]);
 
 			Network.SendRequest(this, "Tumblr", uri, "Like登録が完了しました", "Like登録に失敗しました", "Like登録に失敗しました");

@@ -396,7 +396,7 @@ namespace Twixplorer
 
         /// <summary>
         /// Sequential layout so the fields marshal in the order the native tile-info structure
-        /// expects. puColumns carries the column array address as an int.
+        /// expects. puColumns carries the column array address as a pointer.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private struct LVTILEINFO

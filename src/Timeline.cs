@@ -146,7 +146,7 @@ namespace Twixplorer
                 {
                     MessageBalloon.ShowErrorBalloon(account, "タイムライン取得でエラーが発生しました", ex);
                 }
-            }) { };
+            });
             this.startThread.Start();
         }
 

@@ -138,17 +138,17 @@ namespace Twixplorer
             switch (this.Type)
             {
                 case TypeEnum.Pict:
-                    return (this.Status.IsRetweet == false) ? "PictIcon" : "PictShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.PictIcon : IconCache.PictShortcutIcon;
                 case TypeEnum.Link:
-                    return (this.Status.IsRetweet == false) ? "InternetIcon" : "InternetShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.InternetIcon : IconCache.InternetShortcutIcon;
                 case TypeEnum.Reblog:
-                    return (this.Status.IsRetweet == false) ? "ReblogIcon" : "ReblogShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.ReblogIcon : IconCache.ReblogShortcutIcon;
                 case TypeEnum.Reply:
-                    return (this.Status.IsRetweet == false) ? "FolderIcon" : "FolderShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.FolderIcon : IconCache.FolderShortcutIcon;
                 case TypeEnum.PictReply:
-                    return (this.Status.IsRetweet == false) ? "PictFolderIcon" : "PictFolderShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.PictFolderIcon : IconCache.PictFolderShortcutIcon;
                 default:
-                    return (this.Status.IsRetweet == false) ? "TextIcon" : "TextShortcutIcon";
+                    return (this.Status.IsRetweet == false) ? IconCache.TextIcon : IconCache.TextShortcutIcon;
             }
         }
 

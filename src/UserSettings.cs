@@ -43,9 +43,9 @@ namespace Twixplorer
             /// <param name="visible"></param>
             public ColumnSetting(int width, int displayIndex, bool visible)
             {
-                this.Width = Convert.ToInt16(width);
-                this.DisplayIndex = Convert.ToInt16(displayIndex);
-                this.Visible = Convert.ToBoolean(visible);
+                this.Width = width;
+                this.DisplayIndex = displayIndex;
+                this.Visible = visible;
             }
 
             /// <summary>

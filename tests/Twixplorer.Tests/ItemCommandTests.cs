@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Twixplorer.Tests
 {
-    /// <summary>Jobs 4 and 5 of issue 2: the user menu, posting and the tweet commands of a TimelineForm.</summary>
+    /// <summary>The user menu, posting and the tweet commands of a TimelineForm.</summary>
     public class ItemCommandTests : WindowTestBase
     {
         private string balloons = "";

@@ -193,7 +193,7 @@ namespace Twixplorer.Tests
         }
     }
 
-    /// <summary>Jobs 1, 2, 3 and 6 of issue 2: start, the timelines, opening items, the filter.</summary>
+    /// <summary>The start, the timelines, opening items and the filter.</summary>
     public class TrayAndTimelineTests : WindowTestBase
     {
         [Theory]

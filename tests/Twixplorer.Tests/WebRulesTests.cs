@@ -5,7 +5,7 @@ using Service = Twixplorer.TweetWrapper.IncludeItem.Uri.Service;
 
 namespace Twixplorer.Tests
 {
-    /// <summary>The rules the web jobs rest on: which service a link is, pixiv's CSV, file names.</summary>
+    /// <summary>The rules the web previews rest on: which service a link is, pixiv's CSV, file names.</summary>
     public class WebRulesTests
     {
         [Theory]

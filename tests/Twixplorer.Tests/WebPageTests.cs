@@ -14,8 +14,8 @@ using Service = Twixplorer.TweetWrapper.IncludeItem.Uri.Service;
 
 namespace Twixplorer.Tests
 {
-    /// <summary>The jobs of issue 3 on pages each test writes, opened from a shown TimelineForm.</summary>
-    public class WebJobsTests : IDisposable
+    /// <summary>Web previews and services on pages each test writes, opened from a shown TimelineForm.</summary>
+    public class WebPageTests : IDisposable
     {
         private class IdleTimeline : Timeline
         {
@@ -30,7 +30,7 @@ namespace Twixplorer.Tests
         private readonly WebStubServer web;
         private int shade;
 
-        public WebJobsTests()
+        public WebPageTests()
         {
             TestEnvironment.Initialize();
             Directory.CreateDirectory(saveDirectory = Path.Combine(root, "saved"));
